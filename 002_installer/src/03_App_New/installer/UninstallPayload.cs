@@ -58,7 +58,7 @@ internal static class Uninstall
             }
 
             if (!smoke && MessageBox.Show(
-                "Remove AlviVio AI Local Panel program files?\n\nYour private-data folder, history, approved edit backups, model engines and model files will be preserved. Close the panel first.",
+                "Remove Lorralio Gaming AI Local Panel program files?\n\nYour private-data folder, history, approved edit backups, model engines and model files will be preserved. Close the panel first.",
                 "Uninstall", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) { return 0; }
 
             foreach (string rel in files)
@@ -87,10 +87,10 @@ internal static class Uninstall
                 }
             }
 
-            string appTitle = "AlviVio AI Local Panel";
+            string appTitle = "Lorralio Gaming AI Local Panel";
             string desktop = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), appTitle + ".lnk");
             string startFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "Programs", appTitle);
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\AlviVioAILocalPanel"))
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\LorralioGamingAILocalPanel"))
             {
                 if (key != null && String.Equals(key.GetValue("InstallLocation") as String, root, StringComparison.OrdinalIgnoreCase))
                 {
@@ -101,10 +101,10 @@ internal static class Uninstall
                     }
                 }
             }
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\AlviVioAILocalPanel"))
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\LorralioGamingAILocalPanel"))
             {
                 bool verified = key != null && String.Equals(key.GetValue("InstallLocation") as String, root, StringComparison.OrdinalIgnoreCase);
-                if (verified) { key.Close(); Registry.CurrentUser.DeleteSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\AlviVioAILocalPanel", false); }
+                if (verified) { key.Close(); Registry.CurrentUser.DeleteSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\LorralioGamingAILocalPanel", false); }
             }
             File.Delete(Path.Combine(root, "installed-files.txt"));
             File.Delete(Path.Combine(root, ".ag-install-root"));
