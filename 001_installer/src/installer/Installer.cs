@@ -295,7 +295,7 @@ internal static class Installer
             Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
             window = new Form { Text = "Lorralio Gaming AI Local Panel — Setup", ClientSize = new Size(920, 580), StartPosition = FormStartPosition.CenterScreen, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, BackColor = Color.FromArgb(21, 22, 25), ForeColor = Color.FromArgb(238, 238, 240), Font = new Font("Segoe UI", 10) };
             Panel hero = new Panel { Dock = DockStyle.Left, Width = 300, BackColor = Color.FromArgb(15, 16, 20) };
-            using (Stream icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png")) { var image = Image.FromStream(icon); hero.Controls.Add(new PictureBox { Image = image, SizeMode = PictureBoxSizeMode.Zoom, Location = new Point(24, 70), Size = new Size(250, 230) }); }
+            using (Stream icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png")) using (Image source = Image.FromStream(icon)) { var image = new Bitmap(source); hero.Controls.Add(new PictureBox { Image = image, SizeMode = PictureBoxSizeMode.Zoom, Location = new Point(24, 70), Size = new Size(250, 230) }); }
             hero.Controls.Add(new Label { Text = "YOUR MODELS.\nYOUR MACHINE.\nYOUR IDEAS.", Location = new Point(36, 340), Size = new Size(240, 110), Font = new Font("Segoe UI", 18, FontStyle.Bold), ForeColor = Color.FromArgb(198, 204, 230) });
             hero.Controls.Add(new Label { Text = "WINDOWS 10 / 11  •  64-BIT\nVERSION " + Version, Location = new Point(36, 502), Size = new Size(245, 50), Font = new Font("Segoe UI", 8), ForeColor = Color.FromArgb(141, 145, 159) });
             window.Controls.Add(hero);
