@@ -91,7 +91,7 @@ internal static class Installer
     {
         FileSecurity security = new FileSecurity();
         security.SetAccessRuleProtection(true, false);
-        foreach (string constant in new[] { sid, "S-1-5-18", "S-1-5-32-544" }) security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(constant), FileSystemRights.FullControl, AccessControlType.Allow));
+        foreach (string account in new[] { sid, "S-1-5-18", "S-1-5-32-544" }) security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(account), FileSystemRights.FullControl, AccessControlType.Allow));
         security.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier("S-1-5-32-545"), FileSystemRights.Read, AccessControlType.Allow));
         File.SetAccessControl(path, security);
     }
@@ -99,9 +99,9 @@ internal static class Installer
     static void Shortcut(string folder, string target, string name)
     {
         Directory.CreateDirectory(folder);
-        Type shell = Type.GetTypeFromProgID("WScript.Shell");
-        dynamic shortcut = Activator.CreateInstance(shell);
-        dynamic link = shortcut.CreateShortcut(Path.Combine(folder, name + ".lnk"));
+        Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+        dynamic shell = Activator.CreateInstance(shellType);
+        dynamic link = shell.CreateShortcut(Path.Combine(folder, name + ".lnk"));
         link.TargetPath = target;
         link.WorkingDirectory = Path.GetDirectoryName(target);
         link.IconLocation = target + ",0";
@@ -238,7 +238,7 @@ internal static class Installer
             string controls = Path.Combine(root, "owner-controls.json");
             if (!File.Exists(controls)) File.WriteAllText(controls, "{\"owner\":\"" + sid + "\",\"policy\":{},\"salt\":\"\",\"password\":\"\"}");
             ProtectOwnerFile(controls, sid);
-            File.WriteAllText(Path.Combine(root, ".ag-install-root"), "Lorralio Gaming AI Local Panel\r\n" + Version);
+            File.WriteAllText(Path.Combine(root, ".ag-install-root"), AppName + "\r\n" + Version);
             string log = Path.Combine(root, "installed-files.txt");
             var priorInstalledFiles = File.Exists(log) ? File.ReadAllLines(log).Where(name => Regex.IsMatch(name, @"^App-\d+\.\d+\.\d+/") && !name.Split('/', '\\').Any(part => part == ".." || part == ".")) : Enumerable.Empty<string>();
             File.WriteAllLines(log, priorInstalledFiles.Concat(installed).Distinct().ToArray());
@@ -293,9 +293,9 @@ internal static class Installer
                 return 0;
             }
             Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
-            window = new Form { Text = "Lorralio Gaming AI Local Panel — Setup", ClientSize = new Size(920, 580), StartPosition = FormStartPosition.CenterScreen, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, BackColor = Color.FromArgb(21, 22, 25), ForeColor = Color.FromArgb(238, 238, 240), Font = new Font("Segoe UI", 10) };
+            window = new Form { Text = AppName + " — Setup", ClientSize = new Size(920, 580), StartPosition = FormStartPosition.CenterScreen, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, BackColor = Color.FromArgb(21, 22, 25), ForeColor = Color.FromArgb(238, 238, 240), Font = new Font("Segoe UI", 10) };
             Panel hero = new Panel { Dock = DockStyle.Left, Width = 300, BackColor = Color.FromArgb(15, 16, 20) };
-            using (Stream icon = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png")) using (Image source = Image.FromStream(icon)) { var image = new Bitmap(source); hero.Controls.Add(new PictureBox { Image = image, SizeMode = PictureBoxSizeMode.Zoom, Location = new Point(24, 70), Size = new Size(250, 230) }); }
+            using (Stream logo = Assembly.GetExecutingAssembly().GetManifestResourceStream("logo.png")) using (Image source = Image.FromStream(logo)) { hero.Controls.Add(new PictureBox { Image = new Bitmap(source), SizeMode = PictureBoxSizeMode.Zoom, Location = new Point(24, 70), Size = new Size(250, 230) }); }
             hero.Controls.Add(new Label { Text = "YOUR MODELS.\nYOUR MACHINE.\nYOUR IDEAS.", Location = new Point(36, 340), Size = new Size(240, 110), Font = new Font("Segoe UI", 18, FontStyle.Bold), ForeColor = Color.FromArgb(198, 204, 230) });
             hero.Controls.Add(new Label { Text = "WINDOWS 10 / 11  •  64-BIT\nVERSION " + Version, Location = new Point(36, 502), Size = new Size(245, 50), Font = new Font("Segoe UI", 8), ForeColor = Color.FromArgb(141, 145, 159) });
             window.Controls.Add(hero);
