@@ -76,14 +76,14 @@ internal static class Uninstall
                 }
                 if (File.Exists(full)) { File.Delete(full); }
             }
-            var dirs = files.Select(rel => Path.GetDirectoryName(Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar))))).Distinct().OrderByDescending(p => p.Length).ToArray();
-            foreach (string d0 in dirs)
+            var folders = files.Select(rel => Path.GetDirectoryName(Path.GetFullPath(Path.Combine(root, rel.Replace('/', Path.DirectorySeparatorChar))))).Distinct().OrderByDescending(p => p.Length).ToArray();
+            foreach (string deepest in folders)
             {
-                string d = d0;
-                while (d.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && Directory.Exists(d) && (File.GetAttributes(d) & FileAttributes.ReparsePoint) == 0 && !Directory.EnumerateFileSystemEntries(d).Any())
+                string folder = deepest;
+                while (folder.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) && Directory.Exists(folder) && (File.GetAttributes(folder) & FileAttributes.ReparsePoint) == 0 && !Directory.EnumerateFileSystemEntries(folder).Any())
                 {
-                    Directory.Delete(d);
-                    d = Path.GetDirectoryName(d);
+                    Directory.Delete(folder);
+                    folder = Path.GetDirectoryName(folder);
                 }
             }
 
